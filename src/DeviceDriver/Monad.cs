@@ -96,6 +96,7 @@ namespace DeviceDriver
                 if (finishInformer != null)
                 {
                     rsbus.finishHandler -= finishInformer;
+                    finishInformer = null;
                 }
             }
 
