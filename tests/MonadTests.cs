@@ -168,16 +168,19 @@ namespace DeviceDriver.Tests
             Assert.Null(buf.Val);
         }
 
-        [Fact]
-        public void ReceivedWithBusError()
+        [Theory]
+        [InlineData(14)]
+        [InlineData(3)]
+        public void ReceivedWithBusError(int length)
         {
             Assert.True(monad.Connect(connectstr));
             var reply = Send("gettemp", "");
             ReadFrame(11);
-            monad.OnReceived(Convert.FromHexString(Reply25.Replace(" ", "")), RS232CmdState.RS232_ERROR);
+            monad.OnReceived(Convert.FromHexString(Reply25.Replace(" ", ""))[..length], RS232CmdState.RS232_ERROR);
             var (result, message) = Result(reply);
             Assert.Equal(2, result);
             Assert.StartsWith("Error to send command.", message);
+            Assert.Equal(0, RunGetTemp());
         }
 
         [Fact]

@@ -150,10 +150,9 @@ namespace DeviceDriver
                     // Add throws ArgumentException if a command for this address is still pending,
                     // so a second Send must wait for the first reply.
                     Commands.Add(self232Address, mi);
+                    callback_list.Add(self232Address, callback);
+                    token_hash.Add(self232Address, hashID);
                 }
-                
-                callback_list.Add(self232Address, callback);
-                token_hash.Add(self232Address, hashID);
                 rsbus.Send(cmds);
             }
             else
@@ -175,15 +174,19 @@ namespace DeviceDriver
                 mi.receivedIdx = i + 1;
             }
             // Entries are removed before the callback runs, so the callback may issue the next
-            // Send.
-            if (mi.receivedIdx == mi.receivedData.Length)
+            // Send; a bus error ends the command even when the reply is short.
+            if (mi.receivedIdx == mi.receivedData.Length || state == DeviceBus.RS232CmdState.RS232_ERROR
+                || state == DeviceBus.RS232CmdState.RS232_MONAD_ERROR)
             {
                 mi.receivedIdx = 0;
                 OnCommandFinished cb = callback_list[self232Address];
                 int hash = mi.hashID;
-                Commands.Remove(self232Address);
-                token_hash.Remove(self232Address);
-                callback_list.Remove(self232Address);
+                lock (lockobj)
+                {
+                    Commands.Remove(self232Address);
+                    token_hash.Remove(self232Address);
+                    callback_list.Remove(self232Address);
+                }
 
                 if (state == DeviceBus.RS232CmdState.RS232_ERROR)
                 {
