@@ -52,8 +52,7 @@ namespace DeviceDriver
 
         public static Monad CreateInstance()
         {
-            Monad v = new Monad();
-            return v;
+            return new Monad();
         }
         public bool Connect(string connectstr)
         {
