@@ -226,8 +226,7 @@ namespace DeviceDriver
                 crcvalue ^= data[i];
                 for (int j = 0; j < 8; j++)
                 {
-                    int temp = crcvalue & 1;
-                    if (temp > 0)
+                    if ((crcvalue & 1) > 0)
                     {
                         crcvalue >>= 1;
                         crcvalue ^= 40961;
